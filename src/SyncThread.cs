@@ -38,8 +38,7 @@ namespace PRINOREL
 
         bool DoUpdateItem(string branch_id)
         {            
-            string sPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-            sPath = sPath.ToLower().Replace(@"file:\","");
+            string sPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
             string csvFn = "item_" + Program.m_sBranchID + ".csv";
             string zipFn = "item_" + Program.m_sBranchID + ".zip";
@@ -74,15 +73,17 @@ namespace PRINOREL
 
             // validate first line
             string sLine = sr.ReadLine(); // first line
-            if (sLine != "cat,s_cat,name,sku_id,sku_item_id,others,price,pinyin")
+            if (sLine != "cat,s_cat,name,sku_id,sku_item_id,others,barcode,price,pinyin")
             {
                 ShowMsg("Invalid first line format of item.csv");
+                sr.Close();
                 return false;
             }
             sLine = sr.ReadLine(); // second line
             if (sLine == null)
             {
                 ShowMsg("not enough lines in item.csv");
+                sr.Close();
                 return false;
             }
 
@@ -214,6 +215,7 @@ namespace PRINOREL
             if (sLine != first_line)
             {
                 ShowMsg("Invalid first line format of item.csv");
+                sr.Close();
                 return false;
             }
 
@@ -221,6 +223,7 @@ namespace PRINOREL
             if (sLine == null)
             {
                 ShowMsg("not enough lines in item.csv");
+                sr.Close();
                 return false;
             }
 
@@ -469,8 +472,7 @@ namespace PRINOREL
             #endregion
 
             #region prepare csv file
-            string sPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-            sPath = sPath.ToLower().Replace(@"file:\", "") + @"\";
+            string sPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\";
 
             DateTime date1 = DateTime.Now;
             string sDate = date1.ToOADate().ToString();
@@ -581,8 +583,7 @@ namespace PRINOREL
             last_invoice_no = dr["invoice_number"].ToString();
 
             #region prepare csv file
-            string sPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-            sPath = sPath.ToLower().Replace(@"file:\", "") + @"\";
+            string sPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\";
 
             DateTime date1 = DateTime.Now;
             string sDate = date1.ToOADate().ToString();
@@ -724,6 +725,7 @@ namespace PRINOREL
                 return false;
             }
 
+            sUrl = sUrl.Replace("ftp://", "");
             int offset = sUrl.IndexOf(":");
             int iPort = 21;
             if (offset > 0)
@@ -731,7 +733,6 @@ namespace PRINOREL
                 iPort = Int32.Parse(sUrl.Substring(offset + 1));
                 sUrl = sUrl.Substring(0, offset);
             }
-            sUrl = sUrl.Replace("ftp://", "");
 
 
             string ftp_user = Program.m_sFtpUser;
@@ -802,6 +803,7 @@ namespace PRINOREL
                 return false;
             }
 
+            sUrl = sUrl.Replace("ftp://", "");
             int offset = sUrl.IndexOf(":");
             int iPort = 21;
             if (offset > 0)
@@ -809,7 +811,6 @@ namespace PRINOREL
                 iPort = Int32.Parse(sUrl.Substring(offset + 1));
                 sUrl = sUrl.Substring(0, offset);
             }
-            sUrl = sUrl.Replace("ftp://", "");
 
 
             string ftp_user = Program.m_sFtpUser;
@@ -898,6 +899,7 @@ namespace PRINOREL
                 return false;
             }
 
+            sUrl = sUrl.Replace("ftp://", "");
             int offset = sUrl.IndexOf(":");
             int iPort = 21;
             if (offset > 0)
@@ -905,7 +907,6 @@ namespace PRINOREL
                 iPort = Int32.Parse(sUrl.Substring(offset + 1));
                 sUrl = sUrl.Substring(0, offset);
             }
-            sUrl = sUrl.Replace("ftp://", "");
 
 
             string ftp_user = Program.m_sFtpUser;
@@ -1180,8 +1181,7 @@ namespace PRINOREL
 
         bool DoUpdateExtra(string branch_id)
         {
-            string sPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-            sPath = sPath.ToLower().Replace(@"file:\", "");
+            string sPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
             string csvFn = "extra_" + Program.m_sBranchID + ".csv";
             string zipFn = "extra_" + Program.m_sBranchID + ".zip";
@@ -1211,12 +1211,14 @@ namespace PRINOREL
             if (sLine != first_line)
             {
                 ShowMsg("Invalid first line format of extra.csv");
+                sr.Close();
                 return false;
             }
             sLine = sr.ReadLine(); // second line
             if (sLine == null)
             {
                 ShowMsg("not enough lines in item.csv");
+                sr.Close();
                 return false;
             }
 
@@ -1236,6 +1238,7 @@ namespace PRINOREL
             catch (Exception e)
             {
                 ShowMsg("SQL Error: " + e.ToString() + "\r\nsc=" + ssql);
+                sr.Close();
                 return false;
             }
 
