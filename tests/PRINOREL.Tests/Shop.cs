@@ -2,6 +2,8 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
+using System.Text;
+using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Win32;
 using Xunit;
 
@@ -12,7 +14,8 @@ namespace PRINOREL.Tests
     static class Shop
     {
         public const string RegKey = @"Software\CYVANO\ezFsyncC.tests";
-        public static readonly string FtpRoot = Environment.GetEnvironmentVariable("FTP_ROOT");
+        // the FTP folder <ftp_remote_path>/<main_db_name> of these settings
+        public static readonly string FtpDir = Path.Combine(Environment.GetEnvironmentVariable("FTP_ROOT"), "branch", "hq");
 
         // writes settings as the dialog does, in a new catalog, and reads them through
         // GetSettings; the working folder is the program's own, as the README's start has it
@@ -34,6 +37,41 @@ namespace PRINOREL.Tests
             Registry.SetValue(key, "sync_item", bItem ? "1" : "0");
             Assert.True(Program.GetSettings());
             Environment.CurrentDirectory = Path.GetDirectoryName(typeof(Program).Assembly.Location);
+            if (Directory.Exists(FtpDir))
+            {
+                Directory.Delete(FtpDir, true);
+            }
+            Directory.CreateDirectory(FtpDir);
+        }
+
+        public static string Sync()
+        {
+            SyncThread st = new SyncThread();
+            st.StartSync();
+            return st.m_sMsg;
+        }
+
+        // head office's file: <name>.csv in UTF-16, zipped as <name>.zip into the FTP folder
+        public static void PutZip(string name, params string[] lines)
+        {
+            using (ZipOutputStream zip = new ZipOutputStream(File.Create(Path.Combine(FtpDir, name + ".zip"))))
+            {
+                zip.PutNextEntry(new ZipEntry(name + ".csv"));
+                byte[] csv = Encoding.Unicode.GetBytes(string.Join("\r\n", lines) + "\r\n");
+                zip.Write(csv, 0, csv.Length);
+            }
+        }
+
+        // the CSV in the one zip on the FTP server whose name starts so
+        public static string GetZip(string prefix)
+        {
+            string[] files = Directory.GetFiles(FtpDir, prefix + "*.zip");
+            Assert.Single(files);
+            using (ZipInputStream zip = new ZipInputStream(File.OpenRead(files[0])))
+            {
+                zip.GetNextEntry();
+                return new StreamReader(zip, Encoding.Unicode).ReadToEnd();
+            }
         }
 
         public static DataTable Sql(string sql)
