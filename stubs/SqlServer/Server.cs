@@ -103,9 +103,20 @@ namespace SqlServerStandIn
                         // both start with ALL_HEADERS, whose first field is its length
                         int pos = BitConverter.ToInt32(msg, 0);
                         Dictionary<string, object> parameters = null;
-                        string sSql = type == 0x01 ? Encoding.Unicode.GetString(msg, pos, msg.Length - pos) : Rpc(msg, pos, out parameters);
+                        string sSql = null, sErr = "only sp_executesql is served";
+                        try
+                        {
+                            sSql = type == 0x01 ? Encoding.Unicode.GetString(msg, pos, msg.Length - pos) : Rpc(msg, pos, out parameters);
+                        }
+                        catch (NotSupportedException e)
+                        {
+                            sErr = e.Message;
+                        }
                         byte done = (byte)(type == 0x01 ? 0xFD : 0xFE);
-                        string sErr = sSql == null ? "only sp_executesql is served" : new Batch(m_db, tds, (byte)(type == 0x01 ? 0xFD : 0xFF), sSql, parameters).Run();
+                        if (sSql != null)
+                        {
+                            sErr = new Batch(m_db, tds, (byte)(type == 0x01 ? 0xFD : 0xFF), sSql, parameters).Run();
+                        }
                         if (sErr != null)
                         {
                             tds.Error(sErr);
@@ -213,15 +224,24 @@ namespace SqlServerStandIn
                 if (type == 0x6D) return n == 8 ? BitConverter.ToDouble(m, pos - n) : BitConverter.ToSingle(m, pos - n);
                 return n == 8 ? BitConverter.ToInt64(m, pos - n) : n == 4 ? BitConverter.ToInt32(m, pos - n) : n == 2 ? BitConverter.ToInt16(m, pos - n) : m[pos - 1];
             }
-            if (type != 0xE7 && type != 0xA7)
+            bool bText = type == 0x63 || type == 0x23;
+            if (type != 0xE7 && type != 0xA7 && !bText)
             {
                 throw new NotSupportedException("parameter type " + type + " is not served");
             }
-            // NVARCHAR or VARCHAR: max length and collation; (max) comes in chunks
-            bool bMax = BitConverter.ToUInt16(m, pos + 1) == 0xFFFF;
-            pos += 8;
+            // NVARCHAR, VARCHAR, NTEXT (a long statement) or TEXT: max length and collation;
+            // nvarchar(max) comes in chunks
+            bool bMax = !bText && BitConverter.ToUInt16(m, pos + 1) == 0xFFFF;
+            pos += bText ? 10 : 8;
             MemoryStream data = new MemoryStream();
-            if (bMax)
+            if (bText)
+            {
+                int n = BitConverter.ToInt32(m, pos);
+                if (n == -1) return null;
+                data.Write(m, pos + 4, n);
+                pos += 4 + n;
+            }
+            else if (bMax)
             {
                 if (BitConverter.ToInt64(m, pos) == -1) return null;
                 pos += 8;
@@ -238,7 +258,7 @@ namespace SqlServerStandIn
                 data.Write(m, pos + 2, n);
                 pos += 2 + n;
             }
-            return (type == 0xE7 ? Encoding.Unicode : Encoding.Latin1).GetString(data.ToArray());
+            return (type == 0xE7 || type == 0x63 ? Encoding.Unicode : Encoding.Latin1).GetString(data.ToArray());
         }
     }
 

@@ -155,5 +155,16 @@ namespace PRINOREL.Tests
             Assert.Contains("file not found on server:extra_3.zip", log);
             Assert.Equal(0L, One("SELECT COUNT(*) FROM code_relations"));
         }
+
+        [Fact]
+        public void SqlErrorIsLoggedAndEndsTheSync()
+        {
+            Shop.Configure(false, false);
+            Shop.Sql("DROP TABLE work_time");
+            string log = Shop.Sync();
+            Assert.Contains("SQL Error: System.Data.SqlClient.SqlException", log);
+            Assert.Contains("sc= Select w.id, w.card_id,", log);
+            Assert.DoesNotContain("sync finished", log);
+        }
     }
 }
