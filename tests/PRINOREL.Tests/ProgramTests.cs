@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using PRINOREL;
 using Xunit;
 
 namespace PRINOREL.Tests
