@@ -102,26 +102,24 @@ namespace SqlServerStandIn
                     {
                         // both start with ALL_HEADERS, whose first field is its length
                         int pos = BitConverter.ToInt32(msg, 0);
-                        Dictionary<string, object> parameters = null;
-                        string sSql = null, sErr = "only sp_executesql is served";
+                        bool bBatch = type == 0x01;
+                        string sErr;
                         try
                         {
-                            sSql = type == 0x01 ? Encoding.Unicode.GetString(msg, pos, msg.Length - pos) : Rpc(msg, pos, out parameters);
+                            Dictionary<string, object> parameters = null;
+                            string sSql = bBatch ? Encoding.Unicode.GetString(msg, pos, msg.Length - pos) : Rpc(msg, pos, out parameters);
+                            sErr = sSql == null ? "only sp_executesql is served" : new Batch(m_db, tds, (byte)(bBatch ? 0xFD : 0xFF), sSql, parameters).Run();
                         }
                         catch (NotSupportedException e)
                         {
+                            // a parameter type that is not served
                             sErr = e.Message;
-                        }
-                        byte done = (byte)(type == 0x01 ? 0xFD : 0xFE);
-                        if (sSql != null)
-                        {
-                            sErr = new Batch(m_db, tds, (byte)(type == 0x01 ? 0xFD : 0xFF), sSql, parameters).Run();
                         }
                         if (sErr != null)
                         {
                             tds.Error(sErr);
                         }
-                        tds.Done(done, sErr == null ? 0 : 2, 0);
+                        tds.Done((byte)(bBatch ? 0xFD : 0xFE), sErr == null ? 0 : 2, 0);
                     }
                     else if (type == 0x06)
                     {
