@@ -39,7 +39,7 @@ namespace PRINOREL
         [STAThread]
         static void Main(string[] args)
         {
-            if (args.Length > 0 && args[0].IndexOf("auto") > 0)
+            if (args.Length > 0 && args[0].IndexOf("auto") >= 0)
             {
                 m_bAuto = true;
             }
@@ -419,6 +419,7 @@ namespace PRINOREL
             {
                 // If the insert fails, the caller still gets the default, but it is not stored, so
                 // the next call tries the insert again.
+                myConnection.Close();
                 ShowExp(sc, e);
                 return sDefault;
             }

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -29,12 +30,15 @@ namespace PRINOREL.Tests
             Program.m_bSku = true;
             Program.m_bItem = true;
 
-            // the dialog opens inside GetSettings; press its OK once it is up
+            // the dialog opens inside GetSettings, which Main calls; press its OK once it is up
             PressOk ok = new PressOk();
             Application.Idle += ok.Handler;
-            Assert.False(Program.GetSettings());
+            typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[] { "auto" } });
             Application.Idle -= ok.Handler;
             Assert.True(ok.Pressed);
+            Assert.False(ok.MainOpened);
+            Assert.True(Program.m_bAuto);
+            Program.m_bAuto = false;
 
             Assert.Equal(Program.EDS("pw"), Registry.GetValue(@"HKEY_CURRENT_USER\" + Program.m_sRegKey, "ftp_password", ""));
             Program.m_sFtpPassword = Program.m_sFtpURL = Program.m_sServer = Program.m_sCompanyName = "";
@@ -54,10 +58,12 @@ namespace PRINOREL.Tests
         class PressOk
         {
             public bool Pressed = false;
+            public bool MainOpened = false;
 
             public void Handler(object sender, System.EventArgs e)
             {
                 FormConfig fc = Application.OpenForms.OfType<FormConfig>().FirstOrDefault();
+                MainOpened |= Application.OpenForms.OfType<Form1>().Any();
                 if (fc != null && fc.Visible && !Pressed)
                 {
                     Pressed = true;
