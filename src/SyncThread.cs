@@ -505,11 +505,13 @@ namespace PRINOREL
             #endregion
             #region update database
 
-            ssc = " UPDATE work_time SET is_uploaded = 1 WHERE is_uploaded = 0 ";
+            // only the records read above: one added since then was not in the file
+            ssc = " UPDATE work_time SET is_uploaded = 1 WHERE is_uploaded = 0 AND id <= @last_id ";
 
             try
             {
                 SqlCommand myCommand = new SqlCommand(ssc);
+                myCommand.Parameters.AddWithValue("@last_id", dssub.Tables["workhour"].Compute("MAX(id)", ""));
                 myCommand.Connection = myConnection;
                 myCommand.Connection.Open();
                 myCommand.ExecuteNonQuery();
@@ -618,16 +620,21 @@ namespace PRINOREL
             #endregion
             #region update database
 
-            ssc = " UPDATE invoice SET uploaded = 1 WHERE uploaded = 0 and invoice_number <= @last_invoice_no ";
+            ssc = " UPDATE invoice SET uploaded = 1 WHERE uploaded = 0 and invoice_number = @invoice_number ";
             ssc += " AND paid = 1 ";
 
             try
             {
                 SqlCommand myCommand = new SqlCommand(ssc);
-                myCommand.Parameters.AddWithValue("@last_invoice_no", last_invoice_no);
+                myCommand.Parameters.AddWithValue("@invoice_number", last_invoice_no);
                 myCommand.Connection = myConnection;
                 myCommand.Connection.Open();
-                myCommand.ExecuteNonQuery();
+                // each invoice in the file, and none that was paid after it was read
+                foreach (DataRow row in ds.Tables["inv"].Rows)
+                {
+                    myCommand.Parameters["@invoice_number"].Value = row["invoice_number"].ToString();
+                    myCommand.ExecuteNonQuery();
+                }
                 myCommand.Connection.Close();
             }
             catch (Exception e)

@@ -3,6 +3,8 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Win32;
 using Xunit;
@@ -48,6 +50,17 @@ namespace PRINOREL.Tests
         {
             SyncThread st = new SyncThread();
             st.StartSync();
+            return st.m_sMsg;
+        }
+
+        // syncs, and runs sql as the shop would while the sync sends what it has read
+        public static string Sync(string sql)
+        {
+            SyncThread st = new SyncThread();
+            Task sync = Task.Run(() => st.StartSync());
+            SpinWait.SpinUntil(() => st.m_sMsg.Contains("upload file"), 60000);
+            Sql(sql);
+            sync.Wait();
             return st.m_sMsg;
         }
 

@@ -21,12 +21,14 @@ namespace PRINOREL.Tests
         {
             Shop.Configure(false, false);
             Shop.Sql("INSERT INTO invoice (invoice_number, commit_date, price, tax, total, payment_type, paid, sales) VALUES (1001, '2026-12-01 10:30:00', 20, 3, 23, 1, 1, 'ann') "
-                + "INSERT INTO invoice (invoice_number, paid) VALUES (1002, 0) "
+                + "INSERT INTO invoice (invoice_number, paid) VALUES (1000, 0) "
                 + "INSERT INTO sales (invoice_number, code, name, quantity, sales_total) VALUES (1001, 5, 'tea \"green\"', 2, 23.00) "
+                + "INSERT INTO sales (invoice_number, code, name, quantity, sales_total) VALUES (1000, 6, 'cake', 1, 7.00) "
                 + "INSERT INTO tran_detail (id, payment_method) VALUES (1, 1) "
                 + "INSERT INTO tran_invoice (tran_id, invoice_number, amount_applied) VALUES (1, 1001, 23)");
 
-            Assert.Contains("1 invoices uploaded.", Shop.Sync());
+            // 1000 is paid once the sync has read the invoices, so it is not in this file
+            Assert.Contains("1 invoices uploaded.", Shop.Sync("UPDATE invoice SET paid = 1 WHERE invoice_number = 1000"));
 
             string[] lines = Shop.GetZip("invoice_3_").Split(new string[] { "\r\n" }, System.StringSplitOptions.None);
             Assert.StartsWith("code,name,cat,s_cat,ss_cat,qty,", lines[0]);
@@ -36,8 +38,8 @@ namespace PRINOREL.Tests
             Assert.Contains(",\"10\",\"2026-12-01 10:30:00\",", lines[2]);
             Assert.Contains(",\"ann\",\"0\",\"23\",", lines[2]);
             Assert.Equal(1L, One("SELECT uploaded FROM invoice WHERE invoice_number = 1001"));
-            Assert.Equal(0L, One("SELECT uploaded FROM invoice WHERE invoice_number = 1002"));
-            Assert.Contains("no invoice found to upload.", Shop.Sync());
+            Assert.Equal(0L, One("SELECT uploaded FROM invoice WHERE invoice_number = 1000"));
+            Assert.Contains("1 invoices uploaded.", Shop.Sync());
         }
 
         [Fact]
@@ -47,13 +49,13 @@ namespace PRINOREL.Tests
             Shop.Sql("INSERT INTO card (name) VALUES ('Kim') "
                 + "INSERT INTO work_time (card_id, record_time, is_checkin, hours) VALUES (1, '2026-12-01 09:00:00', 1, 7.5)");
 
-            Assert.Contains("1 records uploaded.", Shop.Sync());
+            Assert.Contains("1 records uploaded.", Shop.Sync("INSERT INTO work_time (card_id, record_time, is_checkin, hours) VALUES (1, '2026-12-01 17:00:00', 0, 0)"));
 
             string csv = Shop.GetZip("workhour_3_");
             Assert.StartsWith("id,card_id,record_time,is_checkin,hours,name\r\n", csv);
             Assert.Contains("\"1\",\"1\",\"2026-12-01 09:00:00\",\"1\",\"7.5\",\"Kim\"", csv);
-            Assert.Equal(1L, One("SELECT is_uploaded FROM work_time"));
-            Assert.Contains("no workhour record found to upload.", Shop.Sync());
+            Assert.Equal("1:1 2:0", string.Join(" ", Shop.Sql("SELECT id, is_uploaded FROM work_time ORDER BY id").Rows.Cast<DataRow>().Select(r => r[0] + ":" + r[1])));
+            Assert.Contains("1 records uploaded.", Shop.Sync());
         }
 
         [Fact]
