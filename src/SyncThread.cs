@@ -52,11 +52,11 @@ namespace PRINOREL
             }
             if (Program.m_bSku)
             {
-                if (!ProcessItemFileSku(csvFn)) return false;
+                if (!ProcessItemFileSku(sPath + @"\" + csvFn)) return false;
             }
             else
             {
-                if (!ProcessItemFile(csvFn)) return false;
+                if (!ProcessItemFile(sPath + @"\" + csvFn)) return false;
             }
 
 
@@ -1200,7 +1200,7 @@ namespace PRINOREL
                 ShowMsg(csvFn + " not found after unzip");
                 return false;
             }
-            if (!ProcessExtraFile(csvFn)) return false;
+            if (!ProcessExtraFile(sPath + @"\" + csvFn)) return false;
             FtpRemoveFile(zipFn);
 
             return true;

@@ -20,7 +20,7 @@ namespace PRINOREL.Tests
         public static readonly string FtpDir = Path.Combine(Environment.GetEnvironmentVariable("FTP_ROOT"), "branch", "hq");
 
         // writes settings as the dialog does, in a new catalog, and reads them through
-        // GetSettings; the working folder is the program's own, as the README's start has it
+        // GetSettings; the working folder is not the program's own, as a scheduled start may have it
         public static void Configure(bool bItem, bool bSku)
         {
             Program.m_sRegKey = RegKey;
@@ -38,7 +38,7 @@ namespace PRINOREL.Tests
             Registry.SetValue(key, "sku_item", bSku ? "1" : "0");
             Registry.SetValue(key, "sync_item", bItem ? "1" : "0");
             Assert.True(Program.GetSettings());
-            Environment.CurrentDirectory = Path.GetDirectoryName(typeof(Program).Assembly.Location);
+            Environment.CurrentDirectory = Path.GetTempPath();
             if (Directory.Exists(FtpDir))
             {
                 Directory.Delete(FtpDir, true);
