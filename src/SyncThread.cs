@@ -187,6 +187,7 @@ namespace PRINOREL
             }
             catch (Exception e)
             {
+                myConnection.Close();
                 ShowMsg("SQL Error: " + e.ToString() + "\r\nsc=" + sc);
                 return false;
             }
@@ -424,6 +425,7 @@ namespace PRINOREL
                 }
                 catch (Exception e)
                 {
+                    myConnection.Close();
                     ShowMsg("SQL Error: " + e.ToString() + "\r\nsc=" + sc);
                     return false;
                 }
@@ -1397,6 +1399,7 @@ namespace PRINOREL
             }
             catch (Exception e)
             {
+                myConnection.Close();
                 ShowMsg("SQL Error: " + e.ToString() + "\r\nsc=" + ssql);
                 return false;
             }
