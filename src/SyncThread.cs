@@ -1313,26 +1313,8 @@ namespace PRINOREL
             {
                 ssql += " SET IDENTITY_INSERT code_extra ON ";
                 ssql += " INSERT INTO code_extra(id, name, is_special, seq, is_mandatory) VALUES(";
-
-                string str = ssql;
-                string[] ss2 = {str
-                                , " "
-                                , "@cx_id", ", "
-                                , "@cx_name"
-                                , " "};
-                ssql = string.Concat(ss2);
-
-                string str2 = ssql;
-                string[] ss5 = {str2
-                                , ", "
-                                , vs_cx_is_special
-                                , ", "
-                                , "@cx_seq"
-                                , ", "
-                                , vs_cx_is_mandatory
-                                , ") "
-                                };
-                ssql = string.Concat(ss5);
+                ssql += " @cx_id, @cx_name ";
+                ssql += ", " + vs_cx_is_special + ", @cx_seq, " + vs_cx_is_mandatory + ") ";
                 ssql += " SET IDENTITY_INSERT code_extra OFF ";
             }
 
@@ -1341,43 +1323,12 @@ namespace PRINOREL
             {
                 ssql += " SET IDENTITY_INSERT code_extra_option ON ";
                 ssql += " INSERT INTO code_extra_option(id, extra_id, name, seq) VALUES(";
-
-                string str = ssql;
-                string[] ss2 = {str
-                                , " "
-                                , "@xo_id"
-                                , ", "
-                                , "@cx_id"
-                                , ", "
-                                , "@xo_name"
-                                , ", "
-                                , "@xo_seq"
-                                , ") "
-                                };
-                ssql = string.Concat(ss2);
-
+                ssql += " @xo_id, @cx_id, @xo_name, @xo_seq) ";
                 ssql += " SET IDENTITY_INSERT code_extra_option OFF ";
             }
             ssql += " SET IDENTITY_INSERT code_extra_data ON ";
             ssql += " INSERT INTO code_extra_data(id, code, option_id, price, inactive, is_mandatory) VALUES( ";
-
-            string str1 = ssql;
-            string[] ss3 = {str1
-                            , " "
-                            , "@xd_id"
-                            , ", "
-                            , "@xd_code"
-                            , ", "
-                            , "@xo_id"
-                            , ", "
-                            , "@xd_price"
-                            , ", "
-                            , vs_xd_inactive
-                            , ", "
-                            , vs_xd_is_mandatory
-                            , ") "
-                            };
-            ssql = string.Concat(ss3);
+            ssql += " @xd_id, @xd_code, @xo_id, @xd_price, " + vs_xd_inactive + ", " + vs_xd_is_mandatory + ") ";
             ssql += " SET IDENTITY_INSERT code_extra_data OFF ";
 
             try
