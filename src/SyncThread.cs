@@ -118,7 +118,7 @@ namespace PRINOREL
             string s_cat= CSVNextColumn (cb, ref pos);
             string name= CSVNextColumn (cb, ref pos);
             string sku_id= CSVNextColumn (cb, ref pos);
-            string sku_item_id= CSVNextColumn(cb, ref pos); ;
+            string sku_item_id= CSVNextColumn(cb, ref pos);
             string others = CSVNextColumn(cb, ref pos);
             string barcode = CSVNextColumn(cb, ref pos);
             string price = CSVNextColumn(cb, ref pos);
@@ -294,12 +294,6 @@ namespace PRINOREL
             {
                 m_code_old = code;
 
-                string sMyPrice = price1;
-                if (m_bBranchPrice)
-                {
-                    sMyPrice = sPrice1;
-                }
-
                 sc = " SET DATEFORMAT ymd ";
                 sc += " IF NOT EXISTS(SELECT code FROM code_relations WHERE code = @code) ";
                 sc += " BEGIN ";
@@ -430,14 +424,9 @@ namespace PRINOREL
                     return false;
                 }
 
-                string str=
-                    "Item Updated: " + code + ", " + id + ", " + name + ", " + name_cn + ", " + price1 + ", " + sBarcode + ", " + sItemQty;
-                string str2 = str +
-                    ", cb_branch=" + sBranch + ", price1=" + sPrice1 + ", price2=" + sPrice2 + ", special=" + sSpecial;
-                string str3 = str2 +
-                    ", special_price=" + sSpecialPrice + ", end_date=" + sSpecialEndDate;
-
-                ShowMsg(str3);
+                ShowMsg("Item Updated: " + code + ", " + id + ", " + name + ", " + name_cn + ", " + price1 + ", " + sBarcode + ", " + sItemQty
+                    + ", cb_branch=" + sBranch + ", price1=" + sPrice1 + ", price2=" + sPrice2 + ", special=" + sSpecial
+                    + ", special_price=" + sSpecialPrice + ", end_date=" + sSpecialEndDate);
             }
             return true;
         }
