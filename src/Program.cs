@@ -392,9 +392,7 @@ namespace PRINOREL
             }
             if (myDataSet.Tables["rsp"].Rows.Count > 0)
             {
-                DataRow myDataRow;
-                myDataRow = myDataSet.Tables["rsp"].Rows[0];
-                return myDataRow["value"].ToString();
+                return myDataSet.Tables["rsp"].Rows[0]["value"].ToString();
             }
             
 

@@ -465,11 +465,9 @@ namespace PRINOREL
             #region prepare csv file
             string sPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\";
 
-            DateTime date1 = DateTime.Now;
-            string sDate = date1.ToOADate().ToString();
+            string sDate = DateTime.Now.ToOADate().ToString();
             //csv file,
-            string csv_file_name;
-            csv_file_name = "workhour_" + Program.m_sBranchID + "_" + sDate + ".csv";
+            string csv_file_name = "workhour_" + Program.m_sBranchID + "_" + sDate + ".csv";
             string zip_file_name = csv_file_name.Replace(".csv", ".zip");
             #endregion
 
@@ -578,12 +576,10 @@ namespace PRINOREL
             #region prepare csv file
             string sPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\";
 
-            DateTime date1 = DateTime.Now;
-            string sDate = date1.ToOADate().ToString();
+            string sDate = DateTime.Now.ToOADate().ToString();
             
             //csv file,
-            string csv_file_name;
-            csv_file_name = "invoice_" + Program.m_sBranchID + "_" + sDate + ".csv";
+            string csv_file_name = "invoice_" + Program.m_sBranchID + "_" + sDate + ".csv";
             string zip_file_name = csv_file_name.Replace(".csv", ".zip");
             #endregion
 
@@ -848,8 +844,7 @@ namespace PRINOREL
             bool bFileFound = false;
             for (int i = 0; i < ft.Files.Count; i++)
             {
-                string str = ft.Files[i].FileName;
-                if (str == file1)
+                if (ft.Files[i].FileName == file1)
                 {
                     bFileFound = true;
                     break;
@@ -944,8 +939,7 @@ namespace PRINOREL
             bool bFileFound = false;
             for (int i = 0; i < ft.Files.Count; i++)
             {
-                string str = ft.Files[i].FileName;
-                if (str == file1)
+                if (ft.Files[i].FileName == file1)
                 {
                     bFileFound = true;
                     break;
@@ -1020,8 +1014,6 @@ namespace PRINOREL
             #endregion
 
             #region write into file
-            Encoding encoding = Encoding.GetEncoding("gb2312");
-            byte[] bytes = encoding.GetBytes(sbContent.ToString());
             if (File.Exists(strPath)) File.Delete(strPath);
 
             StreamWriter sw = new StreamWriter(strPath, false, System.Text.Encoding.Unicode);
