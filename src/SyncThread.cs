@@ -514,15 +514,15 @@ namespace PRINOREL
             #endregion
 
             #region message box
-            int iInvc = 0;
-            string sTempInvc = "";
-            for (int I = 0; I < row_count; I++)
+            int iRecords = 0;
+            string sTempID = "";
+            for (int i = 0; i < row_count; i++)
             {
-                string sInvc = dssub.Tables["workhour"].Rows[I]["id"].ToString();
-                if (sInvc != sTempInvc) iInvc++;
-                sTempInvc = sInvc;
+                string sID = dssub.Tables["workhour"].Rows[i]["id"].ToString();
+                if (sID != sTempID) iRecords++;
+                sTempID = sID;
             }
-            ShowMsg(iInvc + " records uploaded.");
+            ShowMsg(iRecords + " records uploaded.");
             #endregion
             return true;
         }
@@ -634,9 +634,9 @@ namespace PRINOREL
             #region message box
             int iInvc = 0;
             string sTempInvc = "";
-            for (int I = 0; I < row_count; I++)
+            for (int i = 0; i < row_count; i++)
             {
-                string sInvc = ds.Tables["inv"].Rows[I]["invoice_number"].ToString();
+                string sInvc = ds.Tables["inv"].Rows[i]["invoice_number"].ToString();
                 if (sInvc != sTempInvc) iInvc++;
                 sTempInvc = sInvc;
             }
